@@ -1,12 +1,9 @@
 using System;
 using System.IO;
-using gardelio.Data;
-using gardelio.Data.Replacements;
-using gardelio.Matching;
-using gardelio.Matching.Project;
-using gardelio.Matching.SpecialConditions;
-using DataMatch.Core;
-using DataMatch.Core.Delegates;
+using dataladder.Data;
+using dataladder.Matching;
+using dataladder.Matching.Project;
+using dataladder.Matching.SpecialConditions;
 using DataMatch.Data.Enums;
 
 namespace SampleServiceNamespace
@@ -58,8 +55,8 @@ namespace SampleServiceNamespace
             }
 
             //Add new data sources. First single row table
-            dataSourceInfoSearchRecord = new DataSourceInfo(null, new gardelio.AddressVerification.AddressVerificationSettings());
-            dataSourceInfoLog = new DataSourceInfo(null, new gardelio.AddressVerification.AddressVerificationSettings());
+            dataSourceInfoSearchRecord = new DataSourceInfo(null, new dataladder.AddressVerification.AddressVerificationSettings());
+            dataSourceInfoLog = new DataSourceInfo(null, new dataladder.AddressVerification.AddressVerificationSettings());
 
             if (singleRowTable != null)
             {

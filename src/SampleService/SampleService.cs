@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using gardelio.XtraGridHelper;
-using gardelio.Matching;
-using gardelio.Matching.Project;
-using gardelio.Data;
-using gardelio.Data.Format;
+using dataladder.XtraGridHelper;
+using dataladder.Matching;
+using dataladder.Matching.Project;
+using dataladder.Data;
 using DataMatch.Data.Enums;
-using gardelio.Matching.SpecialConditions;
+using dataladder.Matching.SpecialConditions;
 
 
 namespace SampleServiceNamespace

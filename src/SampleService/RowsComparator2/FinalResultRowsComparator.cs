@@ -1,6 +1,6 @@
-using gardelio.Data;
-using gardelio.Matching;
-using gardelio.XtraGridHelper;
+using dataladder.Data;
+using dataladder.Matching;
+using dataladder.XtraGridHelper;
 
 namespace SampleServiceNamespace
 {

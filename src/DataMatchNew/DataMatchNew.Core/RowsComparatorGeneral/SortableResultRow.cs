@@ -1,5 +1,5 @@
-using gardelio.Data;
-using gardelio.XtraGridHelper;
+using dataladder.Data;
+using dataladder.XtraGridHelper;
 
 namespace SampleServiceNamespace
 {
