@@ -90,6 +90,7 @@ namespace SampleServiceNamespace
             BuildPaths(projectName, useLog, pathToConfig);
 
             _projectName = projectName;
+            _tableName = projectName;
             dataSourceNameSingleRow += projectName;
             dataSourceNameLog = projectName + "Log";
 
@@ -1166,8 +1167,8 @@ namespace SampleServiceNamespace
             matchEngine.DataSourceIndexPairList?.Clear();
             matchEngine.DoIndex();
 
-            dataSourceSearchIndex = projectInfo.DataSourceCount - 1;
-            for (int i=0; i<projectInfo.DataSourceCount-1; i++)
+            dataSourceSearchIndex = projectInfo.DataSourceCount - (useLog ? 2 : 1);
+            for (int i=0; i<dataSourceSearchIndex; i++)
             {
                 matchEngine.AddPairToMatchList(i, dataSourceSearchIndex);
             }

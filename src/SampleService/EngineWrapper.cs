@@ -161,14 +161,14 @@ namespace SampleServiceNamespace
             matchEngine.DataSourceIndexPairList?.Clear();
             matchEngine.DoIndex();
 
-            dataSourceSearchIndex = projectInfo.DataSourceCount - 1;
-            for (int i = 0; i < projectInfo.DataSourceCount-1; i++)
+            dataSourceSearchIndex = projectInfo.DataSourceCount - (useLog ? 2 : 1);
+            for (int i = 0; i < dataSourceSearchIndex; i++)
             {
                 matchEngine.AddPairToMatchList(i, dataSourceSearchIndex);
             }
             if (useLog)
             {
-                matchEngine.AddPairToMatchList(1, 2); //Add log match
+                matchEngine.AddPairToMatchList(dataSourceSearchIndex, dataSourceSearchIndex + 1); //Add log match
             }
 
             
