@@ -31,7 +31,7 @@ namespace dataladder.Data
             this.connectionString = connectionString;
         }
 
-        public string ConnectionString => connectionString;
+        internal string ConnectionString => connectionString;
 
         public string LeftIdentifierQuote => "[";
 
@@ -39,7 +39,7 @@ namespace dataladder.Data
 
         public string OriginalTableName { get; set; }
 
-        public DataTable LastReadTable { get; private set; }
+        internal DataTable LastReadTable { get; private set; }
 
         public bool Connect(out string error)
         {

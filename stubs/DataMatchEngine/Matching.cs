@@ -290,7 +290,7 @@ namespace dataladder.Matching
                     }
                     else if (criteria[i].Fuzzy)
                     {
-                        scores[i] = Similarity(valueA, valueB);
+                        scores[i] = similarity(valueA, valueB);
                         passes = scores[i] >= criteria[i].Level;
                     }
                     else
@@ -309,7 +309,7 @@ namespace dataladder.Matching
         }
 
         /// <summary>1 − Levenshtein distance / length of the longer value.</summary>
-        public static double Similarity(string a, string b)
+        static double similarity(string a, string b)
         {
             var previous = Enumerable.Range(0, b.Length + 1).ToArray();
             for (int i = 1; i <= a.Length; i++)

@@ -66,7 +66,7 @@ namespace dataladder.Data
             columns.AddRange(names);
         }
 
-        public bool HasColumn(string name)
+        internal bool HasColumn(string name)
         {
             return columns.Exists(c => string.Equals(c, name, StringComparison.OrdinalIgnoreCase));
         }
