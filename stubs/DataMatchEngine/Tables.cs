@@ -45,7 +45,7 @@ namespace dataladder.Data
             Name = name;
         }
 
-        public string Name { get; set; }
+        public string Name { get; }
 
         public int RecordCount => rows.Count;
 
