@@ -224,15 +224,17 @@ namespace dataladder.Matching
         {
             var dataSource = project[dataSourceIndex];
             var table = dataSource.TransformedValuesTable;
-            var definitions = MultipleMatchDefinitionsManager;
+            // definition → criterion → the mapped column of this data source, or null
+            var fields = MultipleMatchDefinitionsManager.Select(criteria => criteria.Select(criterion =>
+            {
+                string field = criterion.GetMappedFieldName(dataSource.Name, out bool found);
+                return found && table.HasColumn(field) ? field : null;
+            }).ToArray()).ToArray();
             var records = new string[table.RecordCount][][];
             for (int record = 0; record < records.Length; record++)
             {
-                records[record] = definitions.Select(criteria => criteria.Select(criterion =>
-                {
-                    string field = criterion.GetMappedFieldName(dataSource.Name, out bool found);
-                    return found && table.HasColumn(field) ? Convert.ToString(table.GetData(record, field)) : null;
-                }).ToArray()).ToArray();
+                records[record] = fields.Select(criteria => criteria.Select(field =>
+                    field == null ? null : Convert.ToString(table.GetData(record, field))).ToArray()).ToArray();
             }
             index[dataSourceIndex] = records;
         }
