@@ -26,7 +26,12 @@ namespace SampleServiceNamespace
             if (hash == expectedHash)
             {
                 EngineWrapper engine;
-                if (startedEngines.TryGetValue(tableName.ToLower(), out engine))
+                bool started;
+                lock (startedEngines)
+                {
+                    started = startedEngines.TryGetValue(tableName.ToLower(), out engine);
+                }
+                if (started)
                 {
                     InMemoryTable table = engine.FindMatches(tableName, values, records, true); 
 
@@ -74,7 +79,12 @@ namespace SampleServiceNamespace
             if (hash == expectedHash)
             {
                 EngineWrapper engine;
-                if (startedEngines.TryGetValue(tableName.ToLower(), out engine))
+                bool started;
+                lock (startedEngines)
+                {
+                    started = startedEngines.TryGetValue(tableName.ToLower(), out engine);
+                }
+                if (started)
                 {
                     ret = engine.MatchingFieldNames;
                 }
