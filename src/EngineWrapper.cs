@@ -612,7 +612,7 @@ namespace SampleServiceNamespace
                         }
                         else
                         {
-                            if (fldNames.Contains(colName))
+                            if (projFieldNames.Contains(colName))
                             {
                                 finalResult.SetData(results.GetData(i, j), i, colName);
                             }
@@ -702,7 +702,7 @@ namespace SampleServiceNamespace
                 {
                     dataladder.Data.ITable2CoordsMapper tmpResults = findDelegate.Invoke(values, records);
                     HashSet<int> mixedInputRecords;
-                    var groupsWithMixedInputRecords = determineGroupsWithMixedInputRecords(values, records, tmpResults, out mixedInputRecords);
+                    var groupsWithMixedInputRecords = determineGroupsWithMixedInputRecords(values, records, tmpResults, rejectedSource, out mixedInputRecords);
                     string[] combinedColNames = tmpResults.GetColumnNames();
 
                     dataladder.Data.InMemoryTable combinedResults = new dataladder.Data.InMemoryTable("AllGroupsResult", false, false, 0, true); // true - make memory only
@@ -722,9 +722,9 @@ namespace SampleServiceNamespace
                         for (int i = 0; i < MatchingFieldNames.Length; i++)
                         {
                             wholeParams[i] = values[colIndex++];
-                            tmpResults = findDelegate.Invoke(wholeParams, records);
-                            copyTmpToUnifiedResults(tmpResults, groupsWithMixedInputRecords, combinedResults, groupIndex);
                         }
+                        tmpResults = findDelegate.Invoke(wholeParams, records);
+                        copyTmpToUnifiedResults(tmpResults, groupsWithMixedInputRecords, combinedResults, groupIndex);
                     }
 
                     unifyResults(combinedResults, rejectedSource, ref results);
@@ -833,10 +833,11 @@ namespace SampleServiceNamespace
         /// <param name="values"></param>
         /// <param name="records"></param>
         /// <param name="tmpResults"></param>
+        /// <param name="searchSourceIndex">the index of the search records' data source in the engine that made tmpResults</param>
         /// <param name="mixedInputRecords"></param>
         /// <returns></returns>
         private HashSet<int> determineGroupsWithMixedInputRecords(string[] values, int records, dataladder.Data.ITable2CoordsMapper tmpResults, 
-            out HashSet<int> mixedInputRecords)
+            int searchSourceIndex, out HashSet<int> mixedInputRecords)
         {
             HashSet<int> groupsWithMixedInputRecords = new HashSet<int>(); // Group identifiers
             mixedInputRecords = new HashSet<int>(); // input records that matched a second record in the group
@@ -848,7 +849,7 @@ namespace SampleServiceNamespace
                 int datasourceIndex = (int)tmpResults.GetData(i, 3);
                 int groupId = (int)tmpResults.GetData(i, 1);
                 int inputRecIndex;
-                if (datasourceIndex == dataSourceSearchIndex)
+                if (datasourceIndex == searchSourceIndex)
                 {
                     inputRecIndex = (int)tmpResults.GetData(i, 5); 
                 }
@@ -979,7 +980,7 @@ namespace SampleServiceNamespace
                 dataSourceInfoCached.RunTransformation();
             }
 
-            matchEngine2.ReindexSingleDataSource(dataSourceCacheIndex);
+            matchEngine2.ReindexSingleDataSource(1); //the cached table
         }
 
         public void AddToCacheTableRecord(DataTable table)
@@ -1021,7 +1022,7 @@ namespace SampleServiceNamespace
                 dataSourceInfoCached.RunTransformation();
             }
 
-            matchEngine2.ReindexSingleDataSource(dataSourceCacheIndex);
+            matchEngine2.ReindexSingleDataSource(1); //the cached table
         }
 
         /// <summary>
@@ -1061,7 +1062,7 @@ namespace SampleServiceNamespace
 
             }
 
-            matchEngine2.ReindexSingleDataSource(dataSourceSearchIndex);
+            matchEngine2.ReindexSingleDataSource(dataSourceCacheIndex);
             matchEngine2.LoadAllInMemory = true;
             matchEngine2.DoMatch(records, false);
             matchEngine2.ProcessFinalResults(false);

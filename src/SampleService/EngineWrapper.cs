@@ -126,8 +126,9 @@ namespace SampleServiceNamespace
                 }
             }
 
+            md.InitialMapping();
             //Add the related fields of the just added data sources
-            AvailableFieldsFromOneTable searchKeyFields = md.AvailableFields.TableList[projectInfo.DataSourceCount - 1];
+            AvailableFieldsFromOneTable searchKeyFields = md.AvailableFields.TableList[projectInfo.DataSourceCount - (useLog ? 2 : 1)];
             for (int i = 0; i < searchKeyFields.Count; i++)
             {
                 FieldMapInfo fieldMapInfo = searchKeyFields[i];
@@ -173,7 +174,7 @@ namespace SampleServiceNamespace
 
             
             cachedDatasetIndexes.Clear();
-            for (int i = 0; i < projectInfo.DataSourceCount - 1; i++)
+            for (int i = 0; i < dataSourceSearchIndex; i++)
             {
                 cachedDatasetIndexes.Add(i);
             }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Linq;
+using System.Threading;
 using SampleServiceNamespace;
 using Xunit;
 
@@ -47,6 +48,9 @@ namespace SampleService.Tests
                 Assert.Equal(8, engine.GetMainTable().RecordCount);
                 Assert.True(engine.IsInputDataColumn("City"));
                 Assert.False(engine.IsInputDataColumn("Score"));
+
+                engine.AddToCacheTableRecord(new[] { "Zoe", "Neill" });
+                Assert.Equal(new[] { "Neil", "Neill" }, column(engine.FindMatches(new[] { "Zoe", "Neil" }, 5), "LastName"));
             }
         }
 
@@ -59,6 +63,18 @@ namespace SampleService.Tests
 
                 Assert.Equal(new[] { "clients", "customers" }, column(results, "Data Source Name"));
                 Assert.Equal(new[] { "Jonson", "Johnson" }, column(results, "LastName"));
+            }
+        }
+
+        [Fact]
+        public void SeveralDataSourcesInLogModeFindChangesMadeAfterLoading()
+        {
+            using (var engine = new EngineWrapperFewDs(Sample.Table, useLog: true))
+            {
+                Thread.Sleep(1100); // the log counts changes made after the second of loading
+                Sample.Execute("update customers set FirstName = 'Mari', LastName = 'Jonsen' where id = 3");
+
+                Assert.Equal(new[] { "3" }, column(engine.FindMatches(new[] { "Mari", "Jonsen" }, 5), "id"));
             }
         }
 

@@ -98,6 +98,20 @@ namespace SampleService.Tests
         }
 
         [Fact]
+        public void RecordsSharingAMatchGetItOnceEach()
+        {
+            // a second definition, on City, makes MatchingFieldNames FirstName, LastName, City
+            File.WriteAllText(Path.Combine("Projects", "namesorcity.dmeproj"), File.ReadAllText(Path.Combine("Projects", "customers.dmeproj"))
+                .Replace("</Project>", "<MatchDefinition><Criterion><Field DataSource=\"customers\" Name=\"City\" /></Criterion></MatchDefinition></Project>"));
+            using (var engine = new EngineWrapper("namesorcity"))
+            {
+                var results = engine.FindMatches(new[] { "Mary", "Jonson", "Paris", "Mary", "Johnsen", "Paris" }, 5);
+
+                Assert.Equal(new[] { "0:3", "1:3" }, Enumerable.Range(0, results.RecordCount).Select(row => results.GetData(row, 7) + ":" + results.GetData(row, "id")));
+            }
+        }
+
+        [Fact]
         public void RecordsCapsTheRowsBestScoreFirst()
         {
             service.Init(Sample.Hash, Sample.Table);
