@@ -1445,7 +1445,7 @@ where t.status = 0 and o.name = '" + escapeSqlValue(_tableName) + "'";
                 {
                     string pkValue = dataSourceInfoLog.InputTable.GetData(i, _pkField).ToString();
                     string action = (string)dataSourceInfoLog.InputTable.GetData(i, "ACTION");
-                    logPKtoAction.Add(pkValue, action);
+                    logPKtoAction[pkValue] = action;
                 }
             }
 

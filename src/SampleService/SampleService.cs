@@ -109,9 +109,17 @@ namespace SampleServiceNamespace
                     }
                     if (!startedEngines.ContainsKey(key))
                     {
-                        startedEngines.Add(key, new EngineWrapper(key, useLog, doTransformation));
+                        var engine = new EngineWrapper(key, useLog, doTransformation);
+                        if (string.IsNullOrEmpty(engine.Errors))
+                        {
+                            startedEngines.Add(key, engine);
+                        }
+                        else
+                        {
+                            engine.Dispose();
+                        }
                     }
-                    ret = true;
+                    ret = startedEngines.ContainsKey(key);
                 }
             }
             return ret;
@@ -165,6 +173,10 @@ namespace SampleServiceNamespace
                     if (startedEngines.TryGetValue(tableName.ToLower(), out engine))
                     {
                         ret = engine.InsertRecord(fields, values, out var changedRecords, out error);
+                        if (!ret)
+                        {
+                            return ret;
+                        }
                         List<string> insertedList = new List<string>();
                         //columns
                         int nCols = changedRecords.Columns.Count;

@@ -26,6 +26,9 @@ namespace SampleService.Tests
 
             Assert.True(service.Unload(Sample.Hash, Sample.Table));
             Assert.False(service.IsRunning(Sample.Hash, Sample.Table));
+
+            Assert.False(service.Init(PortableHash.GetHash("orders"), "orders")); // no such project
+            Assert.False(service.IsRunning(PortableHash.GetHash("orders"), "orders"));
         }
 
         [Fact]

@@ -18,6 +18,9 @@ namespace SampleService.Tests
             Assert.Equal(new[] { "6", "FirstName", "LastName", "City", "StrongDuplicate", "Duplicate", "id",
                 "Zoe", "O'Neil", "Dublin", "0", "0", "9" }, inserted);
 
+            Assert.False(service.InsertRecord(Sample.Hash, Sample.Table, new[] { "FirstName", "Town" }, new[] { "Ann", "Reno" }, out inserted, out error));
+            Assert.NotEmpty(error);
+
             Assert.True(service.UpdateRecord(Sample.Hash, Sample.Table, new[] { "Zoey", "Neil", "Cork", "1", "2" }, "9", out error), error);
             Assert.Equal("Zoey|Neil|Cork|1|2", Sample.Execute("select FirstName || '|' || LastName || '|' || City || '|' || StrongDuplicate || '|' || Duplicate from customers where id = 9"));
 
@@ -53,7 +56,8 @@ namespace SampleService.Tests
             Assert.True(service.Init(Sample.Hash, Sample.Table, useLog: true));
             Thread.Sleep(1100); // the log counts changes made after the second of loading
 
-            service.UpdateRecord(Sample.Hash, Sample.Table, new[] { "Mari", "Jonsen", "Chicago", "0", "0" }, "3", out _);
+            service.UpdateRecord(Sample.Hash, Sample.Table, new[] { "Xavier", "Quinn", "Chicago", "0", "0" }, "3", out _);
+            service.UpdateRecord(Sample.Hash, Sample.Table, new[] { "Mari", "Jonsen", "Chicago", "0", "0" }, "3", out _); // in the same second
             service.DeleteRecord(Sample.Hash, Sample.Table, "5", out _);
             service.InsertRecord(Sample.Hash, Sample.Table, new[] { "FirstName", "LastName" }, new[] { "Zoe", "Neil" }, out _, out _);
 
