@@ -46,7 +46,7 @@ namespace SampleServiceNamespace
         public string[] Pathes;
 
         public string Errors { get; set; }
-        string dataSourceNameCashed { get { return string.Format("cached table {0}", instanceNumber); } }
+        string dataSourceNameCached { get { return string.Format("cached table {0}", instanceNumber); } }
         private bool _useApi = false;
         public bool UseApi
         {
@@ -1248,7 +1248,7 @@ namespace SampleServiceNamespace
                     if (found)
                     {
                         criterion.MapField(dataSourceNameSingleRow, mappedMatchFieldName);
-                        criterion.MapField(dataSourceNameCashed, mappedMatchFieldName);
+                        criterion.MapField(dataSourceNameCached, mappedMatchFieldName);
                         if (useLog)
                         {
                             criterion.MapField(dataSourceNameLog, mappedMatchFieldName);
@@ -1289,7 +1289,7 @@ namespace SampleServiceNamespace
             {
                 cachedTable.Dispose();
             }
-            cachedTable = new dataladder.Data.OnDriveTable(importedDataPath, dataSourceNameCashed, FileAccess.ReadWrite, FileShare.Read, true, true);
+            cachedTable = new dataladder.Data.OnDriveTable(importedDataPath, dataSourceNameCached, FileAccess.ReadWrite, FileShare.Read, true, true);
 
             var col = projectInfo[0].InputTable.GetColumnNames();
             int size = col.Length;
@@ -1378,7 +1378,7 @@ where t.status = 0 and o.name = '" + escapeSqlValue(_tableName) + "'";
             var dataSourceName = dataSource.Name;
             var firstDiagram = dataSource.DiagramGenerator.DiagramVariableTableHelper.FirstTransformationDiagram;
 
-            var orameofColumnNamesList = new List<string>();
+            var fieldNamesList = new List<string>();
 
             var multipleMatchDefManager = projectInfo.MatchDefinitionBuilder.MultipleMatchDefinitionsManager;
             for (int i = 0; i < multipleMatchDefManager.Count; i++)
@@ -1388,8 +1388,8 @@ where t.status = 0 and o.name = '" + escapeSqlValue(_tableName) + "'";
                 for (int j = 0; j < defsMappedToFields.Count; j++)
                 {
                     dataladder.Matching.MatchDefinitionMappedToField definitionMappedToField = defsMappedToFields[j];
-                    var orameofColumnname = definitionMappedToField.FieldName;
-                    var dataFlow = firstDiagram.Outputs[orameofColumnname];
+                    var mappedFieldName = definitionMappedToField.FieldName;
+                    var dataFlow = firstDiagram.Outputs[mappedFieldName];
                     if (dataFlow != null)
                     {
                         if (doTransformation)
@@ -1399,24 +1399,24 @@ where t.status = 0 and o.name = '" + escapeSqlValue(_tableName) + "'";
                                 var inputDataFlow = firstDiagram.Inputs[inputIndex];
                                 if (dataFlow.IsAfter(inputDataFlow) || inputDataFlow == dataFlow)
                                 {
-                                    if (!orameofColumnNamesList.Contains(inputDataFlow.Name))
+                                    if (!fieldNamesList.Contains(inputDataFlow.Name))
                                     {
-                                        orameofColumnNamesList.Add(inputDataFlow.Name);
+                                        fieldNamesList.Add(inputDataFlow.Name);
                                     }
                                 }
                             }
                         }
                         else
                         {
-                            if (!orameofColumnNamesList.Contains(dataFlow.Name))
+                            if (!fieldNamesList.Contains(dataFlow.Name))
                             {
-                                orameofColumnNamesList.Add(dataFlow.Name);
+                                fieldNamesList.Add(dataFlow.Name);
                             }
                         }
                     }
                 }
             }
-            return orameofColumnNamesList;
+            return fieldNamesList;
         }
 
         // add also original columns
