@@ -1007,7 +1007,6 @@ namespace SampleServiceNamespace
             {
                 if (columns.Contains(wantedValues[i]))
                 {
-                    var val = row[wantedValues[i]];
                     dataSourceInfoCached.InputTable.SetData(row[wantedValues[i]].ToString(), cachedRecord, wantedValues[i]);
                     fieldIsSet = true;
                 }
@@ -1088,7 +1087,7 @@ namespace SampleServiceNamespace
             if (mainDataSourceInfo.Reader is dataladder.Data.DbHelper)
             {
                 _loadedSqlHelper = mainDataSourceInfo.Reader as dataladder.Data.DbHelper;
-                _tableName = (mainDataSourceInfo.Reader as dataladder.Data.DbHelper)?.OriginalTableName;
+                _tableName = _loadedSqlHelper.OriginalTableName;
             }
             string error;
             mainDataSourceInfo.Refresh(projectInfo.DataPath, System.IO.Path.Combine(projectInfo.DataPath, "uncomplete"), out error);
@@ -1292,7 +1291,6 @@ namespace SampleServiceNamespace
             cachedTable = new dataladder.Data.OnDriveTable(importedDataPath, dataSourceNameCached, FileAccess.ReadWrite, FileShare.Read, true, true);
 
             var col = projectInfo[0].InputTable.GetColumnNames();
-            int size = col.Length;
 
             for (int i = 0; i < col.Length; i++)
             {
@@ -1515,8 +1513,6 @@ where t.status = 0 and o.name = '" + escapeSqlValue(_tableName) + "'";
         private void loadData(out string error)
         {
             error = "";
-            var stopw = new System.Diagnostics.Stopwatch();
-            stopw.Start();
             projectInfo = new dataladder.Matching.Project.ProjectInfo(null, null, null);
 
             if (matchEngine != null)
