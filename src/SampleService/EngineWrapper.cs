@@ -1175,7 +1175,7 @@ namespace SampleServiceNamespace
 
             if (useLog)
             {
-                matchEngine.AddPairToMatchList(1, 2);
+                matchEngine.AddPairToMatchList(dataSourceSearchIndex, dataSourceSearchIndex + 1);
             }
 
             cachedDatasetIndexes.Clear();
@@ -1263,7 +1263,7 @@ namespace SampleServiceNamespace
             matchEngine2.DoIndex();
 
             dataSourceCacheIndex = 2;
-            matchEngine2.AddPairToMatchList(1, 2);
+            matchEngine2.AddPairToMatchList(1, dataSourceCacheIndex);
 
             cachedDatasetIndexes2.Clear();
             cachedDatasetIndexes2.Add(0);

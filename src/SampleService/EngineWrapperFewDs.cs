@@ -74,7 +74,7 @@ namespace SampleServiceNamespace
             //Add action row, if needed
             if (useLog)
             {
-                singleRowTable.SetData("O", 0, "ACTION");
+                singleRowTable.SetData(singleRowOriginal, 0, "ACTION");
             }
 
             dataSourceInfoSearchRecord.InputTable = singleRowTable;
