@@ -9,7 +9,7 @@ using DataMatch.Data.Enums;
 namespace SampleServiceNamespace
 {
     /// <summary>
-    /// Wrapper class for SampleService that handles fewer datasets.
+    /// Wrapper class for SampleService that handles several data sources.
     /// </summary>
     public class EngineWrapperFewDs : EngineWrapper
     {
